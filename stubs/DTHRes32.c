@@ -14,7 +14,6 @@
 #include <stdio.h>
 #include <stdlib.h>
 #include <sys/inotify.h>
-#include <sys/stat.h>
 #include <time.h>
 #include <unistd.h>
 #include "kernel32.h"
@@ -61,9 +60,8 @@ uint32_t GetDomainTimeNotifyHandle(void)
 {
     const char *path = getenv("DTH_SECTION");
     char folder[PATH_MAX];
-    struct stat st;
     int fd;
-    if (!path || stat(path, &st) != 0)
+    if (!path || access(path, F_OK) != 0)
     {
         errno = 2;
         return 0;
