@@ -86,19 +86,19 @@ namespace CSharpDemo
                     Console.Write("Status = ");
                     // These values follow the order of SYNC_STATUSES; any value above 3 prints as
                     // not synchronized.
-                    if  (iStatus == 0)
+                    if (iStatus == (UInt32)SYNC_STATUSES.SYNC_STATUS_INVALID)
                     {
                         Console.WriteLine("Invalid");
                     }
-                    else if (iStatus == 1)
+                    else if (iStatus == (UInt32)SYNC_STATUSES.SYNC_STATUS_UNKNOWN)
                     {
                         Console.WriteLine("Unknown");
                     }
-                    else if (iStatus == 2)
+                    else if (iStatus == (UInt32)SYNC_STATUSES.SYNC_STATUS_CHECKING)
                     {
                         Console.WriteLine("Checking");
                     }
-                    else if (iStatus == 3)
+                    else if (iStatus == (UInt32)SYNC_STATUSES.SYNC_STATUS_SYNCED)
                     {
                         Console.WriteLine("Synchronized");
                     }
