@@ -123,7 +123,7 @@ namespace CSharpDemo
                 {
                     Console.WriteLine("Access was denied. Domain Time is probably not running.");
                 }
-                else if (iErr == (1060 + 2))
+                else if (iErr == 1062)
                 {
                     Console.WriteLine("The Domain Time service isn't running.");
                 }
